@@ -1,0 +1,10 @@
+namespace BusinessLayer.Services.UserServices
+{
+    public interface IUserService
+    {
+    }
+
+    public class UserService : IUserService
+    {
+    }
+}
