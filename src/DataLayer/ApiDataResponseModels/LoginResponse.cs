@@ -1,0 +1,8 @@
+namespace DataLayer.ApiDataResponseModels
+{
+    public class LoginResponse
+    {
+        public string Token { get; set; }
+        public object User { get; set; }
+    }
+}
