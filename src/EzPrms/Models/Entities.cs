@@ -208,6 +208,10 @@ namespace EzPrms.Models
     {
         public Guid Id { get; set; }
         public Guid UserId { get; set; }
+        public string PrinterName { get; set; }
+        public string PaperSize { get; set; }
+        public string Orientation { get; set; }
+        public int Copies { get; set; }
     }
 
     public class DashboardReport
