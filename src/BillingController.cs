@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers
 {
     [Authorize(Roles = "organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/billing")]
 

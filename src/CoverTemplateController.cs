@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers
 {
     [Authorize(Roles = "organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/cover-templates")]
     public class CoverTemplateController : ControllerBase

@@ -14,6 +14,7 @@ using DataLayer.Enums;
 namespace EzPrms.Controllers
 {
     [Authorize(Roles ="organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/dashboard")]
     public class DashboardController : ControllerBase

@@ -13,6 +13,7 @@ namespace EzPrms.Controllers
     /// Both actions are limited to the organization and staff roles.
     /// </summary>
     [Authorize(Roles = "organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/downloads")]
     public class DownloadController : ControllerBase

@@ -16,6 +16,7 @@ using Newtonsoft.Json.Linq;
 namespace EzPrms.Controllers;
 
 [Authorize(Roles = "organization,staff")]
+[EzPrms.MiddleWares.ApplyAccessMiddleware]
 [ApiController]
 [Route("api/file")]
 public class FileController : ControllerBase

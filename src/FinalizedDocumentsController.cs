@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers;
 
 [Authorize(Roles = "organization,staff")]
+[EzPrms.MiddleWares.ApplyAccessMiddleware]
 [ApiController]
 [Route("api/finalized-documents")]
 public class FinalizedDocumentsController : ControllerBase

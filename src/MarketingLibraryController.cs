@@ -12,6 +12,7 @@ using Microsoft.Extensions.Configuration;
 namespace EzPrms.Controllers;
 
 [Authorize(Roles = "organization,staff")]
+[EzPrms.MiddleWares.ApplyAccessMiddleware]
 [ApiController]
 [Route("api/marketing-library")]
 public class MarketingLibraryController : ControllerBase

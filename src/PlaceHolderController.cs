@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers;
 
 [Authorize(Roles = "organization,staff")]
+[EzPrms.MiddleWares.ApplyAccessMiddleware]
 [ApiController]
 [Route("api/placeholders")]
 public class PlaceHolderController : ControllerBase

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers
 {
     [Authorize(Roles = "organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/printer-preferences")]
 

@@ -11,6 +11,7 @@ using Syncfusion.Pdf.Graphics;
 using Syncfusion.Pdf.Parsing;
 
 [Authorize(Roles = "organization,staff")]
+[EzPrms.MiddleWares.ApplyAccessMiddleware]
 [ApiController]
 [Route("api/report")]
 public class ReportController : ControllerBase

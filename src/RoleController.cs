@@ -3,7 +3,6 @@ using System.Security.Claims;
 using AutoMapper;
 using BusinessLayer.ApiResponses;
 using BusinessLayer.Services.RoleServices;
-using DataLayer.Dtos.AppServiceDto;
 using DataLayer.Dtos.PermissionsDto;
 using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.RoleDto.UpdateRoleDto;
@@ -14,6 +13,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers
 {
     [Authorize(Roles = "organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/role")]
     public class RoleController : ControllerBase

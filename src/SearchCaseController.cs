@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace EzPrms.Controllers;
 [Authorize(Roles = "organization,staff")]
+[EzPrms.MiddleWares.ApplyAccessMiddleware]
 [ApiController]
 [Route("api/searchcase")]
 public class SearchCaseController : ControllerBase

@@ -2,16 +2,15 @@ using System.Security.Claims;
 using AutoMapper;
 using BusinessLayer.ApiResponses;
 using BusinessLayer.Services.StaffServices;
-using DataLayer.Dtos.ClientDto;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.Repository.StaffRepo;
-using DataLayer.Repository.UserRepo;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace EzPrms.Controllers
 {
     [Authorize(Roles = "organization,staff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/staff")]
     public class StaffController : ControllerBase

@@ -17,6 +17,7 @@ namespace EzPrms.Controllers.AdminControllers
     /// as written.
     /// </summary>
     [Authorize(Roles = "admin,adminstaff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/dashboard")]
     public class AdminDashboardController : ControllerBase

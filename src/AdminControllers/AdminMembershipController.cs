@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 namespace EzPrms.Controllers.AdminControllers
 {
     [Authorize(Roles = "admin,adminstaff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/membership")]
     public class AdminMembershipController : ControllerBase

@@ -9,6 +9,7 @@ namespace EzPrms.Controllers.AdminControllers
 {
     [Authorize(Roles = "admin,adminstaff")]
 
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/payments")]
     public class AdminPaymentController : ControllerBase

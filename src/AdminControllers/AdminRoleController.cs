@@ -15,6 +15,7 @@ namespace EzPrms.Controllers.AdminControllers
     /// Roles and permissions are reached by the same two roles as the other admin controllers.
     /// </summary>
     [Authorize(Roles = "admin,adminstaff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/role")]
     public class AdminRoleController : ControllerBase

@@ -12,6 +12,7 @@ namespace EzPrms.Controllers.AdminControllers
     /// Staff accounts are managed under the same role gate as roles and subscribers.
     /// </summary>
     [Authorize(Roles = "admin,adminstaff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/staff")]
     public class AdminStaffController : ControllerBase

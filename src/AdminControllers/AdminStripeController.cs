@@ -10,6 +10,7 @@ namespace EzPrms.Controllers.AdminControllers
     /// caller's id.
     /// </summary>
     [Authorize(Roles = "admin,adminstaff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/stripe")]
     public class AdminStripeController : ControllerBase

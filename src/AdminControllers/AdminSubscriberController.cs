@@ -14,6 +14,7 @@ namespace EzPrms.Controllers.AdminControllers
     /// Subscriber management is open to both admin and adminstaff roles.
     /// </summary>
     [Authorize(Roles = "admin,adminstaff")]
+    [EzPrms.MiddleWares.ApplyAccessMiddleware]
     [ApiController]
     [Route("api/admin/subscriber")]
     public class AdminSubscriberController : ControllerBase

@@ -43,6 +43,18 @@ namespace EzPrms.Models.PrmsPrmsDbContext
             {
                 if (!CaseTypes.Any(x => x.Name == name)) CaseTypes.Add(new CaseType { Name = name });
             }
+            // App service names become route segments for AccessMiddleware ("Police Templates" -> "/police-templates").
+            foreach (var (names, isAdmin) in new[]
+            {
+                ("Police Templates,Cover Templates,Placeholders,Marketing Library,Report,File,SearchCase,Finalized Documents,Downloads,Printer Preferences,Dashboard,Billing,Staff,Role,Case Types", false),
+                ("Staff,Role,Dashboard,Membership,Payments,Stripe,Subscriber", true)
+            })
+            {
+                foreach (var name in names.Split(','))
+                {
+                    if (!AppServices.Any(x => x.Name == name && x.IsAdmin == isAdmin)) AppServices.Add(new AppService { Name = name, IsAdmin = isAdmin });
+                }
+            }
             if (!Packages.Any())
             {
                 Packages.AddRange(new Package { Name = "Monthly", Price = 49, Days = 30, Description = "One month of access", IsActive = true },
