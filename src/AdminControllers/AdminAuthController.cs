@@ -5,6 +5,7 @@ using DataLayer.ApiDataResponseModels;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.EmailConfigurations;
 using DataLayer.EmailTemplatesHTML.UserEmailNotification;
+using DataLayer.Enums;
 using DataLayer.Utils;
 using DataLayer.Utils.TokenClaims;
 using Microsoft.AspNetCore.Authorization;
