@@ -53,6 +53,15 @@ namespace EzPrms.Tests
                 Status = UserStatuses.Active, IsVerified = true, CreatedBy = createdBy,
                 userRole = db.UserRoles.Single(x => x.Name == role)
             };
+            if (role.EndsWith("staff"))
+            {
+                // Staff get a role that grants every app service of their side.
+                user.Role = new Role
+                {
+                    Name = "All", CreatedBy = createdBy ?? Guid.Empty,
+                    Permissions = db.AppServices.Where(x => x.IsAdmin == (role == "adminstaff")).Select(x => new Permission { AppServiceId = x.Id }).ToList()
+                };
+            }
             user.Password = new PasswordHasher<User>().HashPassword(user, Password);
             db.Users.Add(user);
             db.SaveChanges();
