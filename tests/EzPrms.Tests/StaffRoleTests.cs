@@ -43,8 +43,12 @@ namespace EzPrms.Tests
             Assert.Contains(new JwtSecurityTokenHandler().ReadJwtToken(token).Claims, c => c.Value == staffId.ToString());
             Assert.Equal(200, (int)(await client.PostAsync($"/api/staff/resend-email?userId={staffId}", null)).StatusCode);
             Assert.Equal(2, (await ApiFixture.Mails(email)).Count);
+            var invited = _api.CreateClient();
+            invited.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            Assert.Equal(200, (int)(await invited.PutAsJsonAsync("/api/profile/set-new-profile", new { firstName = "Sam", lastName = "Clerk", phone = "5550199", password = "New#Pass1" })).StatusCode);
+            Assert.NotNull((string)(await Json(invited.PostAsJsonAsync("/api/auth/login", new { email, password = "New#Pass1" })))["data"]["token"]);
 
-            Assert.Equal(1, (int)(await Json(client.GetAsync($"/api/staff?email={email}&role=role&status=0")))["data"]["totalCount"]);
+            Assert.Equal(1, (int)(await Json(client.GetAsync($"/api/staff?email={email}&role=role&status=1")))["data"]["totalCount"]);
             Assert.Equal(0, (int)(await Json(_api.AddUser("organization").client.GetAsync($"/api/staff?email={email}")))["data"]["totalCount"]);
             await client.PutAsJsonAsync("/api/staff", new { id = staffId, firstName = "Samuel", lastName = "Clerk", phone = "1", roleId, status = 1 });
             Assert.Equal("Samuel", (await _api.Db().Users.SingleAsync(x => x.Id == staffId)).FirstName);
