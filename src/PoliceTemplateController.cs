@@ -1,9 +1,7 @@
 using System.Security.Claims;
 using AutoMapper;
 using BusinessLayer.ApiResponses;
-using BusinessLayer.Services.ChecklistServices;
 using BusinessLayer.Services.PoliceTempalteServices;
-using DataLayer.Dtos.CheckListDtos.CheckListDto;
 using DataLayer.Dtos.PoliceTemplateDto;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

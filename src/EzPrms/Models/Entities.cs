@@ -114,7 +114,7 @@ namespace EzPrms.Models
         public string Name { get; set; }
     }
 
-    public class PoliceTemplate
+    public class PoliceTemplate : ITemplate
     {
         public Guid Id { get; set; }
         public Guid UserId { get; set; }
@@ -125,7 +125,7 @@ namespace EzPrms.Models
         public List<TemplateCoordinate> Coordinates { get; set; } = new();
     }
 
-    public class CoverTemplate
+    public class CoverTemplate : ITemplate
     {
         public Guid Id { get; set; }
         public Guid UserId { get; set; }
@@ -148,7 +148,7 @@ namespace EzPrms.Models
         public float Y { get; set; }
     }
 
-    public class MarketingLibrary
+    public class MarketingLibrary : IStoredFile
     {
         public Guid Id { get; set; }
         public Guid UserId { get; set; }
