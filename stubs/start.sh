@@ -6,11 +6,9 @@ cd "$(dirname "$0")"
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 wait_for() { for _ in $(seq 120); do up "$1" && return 0; sleep 1; done; echo "port $1 did not answer" >&2; exit 1; }
 mkdir -p .run
-if ! up 5432; then
-  pg_ctlcluster 15 main start
-  wait_for 5432
-  su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
-fi
+up 5432 || pg_ctlcluster 15 main start
+wait_for 5432
+su postgres -c "psql -q -c \"ALTER USER postgres PASSWORD 'postgres'\""
 [ -d node_modules ] || npm ci --no-audit --no-fund
 if ! up 4568; then
   mkdir -p .run/s3
