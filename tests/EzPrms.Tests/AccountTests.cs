@@ -118,6 +118,38 @@ namespace EzPrms.Tests
         }
 
         [Fact]
+        public async Task CodePassesOnlyForWhatItWasSentFor()
+        {
+            var (user, client) = _api.AddUser("organization");
+            await Call(client, "POST", "/api/profile/generate-two-factor-email-otp");
+            Assert.Equal(400, (await Call(client, "POST", "/api/profile/verify-two-factor-phone-otp?otp=" + await MailMatch(user.Email, @"<b>(\d{6})</b>"))).status);
+            Assert.False((bool)(await Call(client, "GET", "/api/profile")).body["data"]["twoFactorPhone"]);
+            Change(user.Id, x => x.TwoFactorPhone = true);
+            await Call(client, "POST", "/api/auth/send-otp-email", new { user.Email });
+            Assert.Equal(401, (await Login(user.Email, ApiFixture.Password, await MailMatch(user.Email, @"<b>(\d{6})</b>"))).status);
+            var (admin, adminClient) = _api.AddUser("admin");
+            await Call(adminClient, "POST", "/api/admin/profile/generate-two-factor-otp?type=email");
+            var otp = await MailMatch(admin.Email, @"<b>(\d{6})</b>");
+            Assert.Equal(400, (await Call(adminClient, "POST", $"/api/admin/profile/verify-two-factor-otp?otpCode={otp}&type=phone")).status);
+            Assert.Equal(200, (await Call(adminClient, "POST", $"/api/admin/profile/verify-two-factor-otp?otpCode={otp}&type=email")).status);
+        }
+
+        [Fact]
+        public async Task LogoutEndsOnlyItsOwnLogin()
+        {
+            var (user, _) = _api.AddUser("admin");
+            var clients = new List<HttpClient>();
+            for (var i = 0; i < 2; i++)
+            {
+                clients.Add(_api.CreateClient());
+                clients[i].DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)(await Login(user.Email, ApiFixture.Password, side: "admin/auth")).body["data"]["token"]);
+            }
+            await Call(clients[0], "POST", "/api/admin/auth/logout");
+            Assert.Equal(401, (await Call(clients[0], "GET", "/api/admin/auth/me")).status);
+            Assert.Equal(200, (await Call(clients[1], "GET", "/api/admin/auth/me")).status);
+        }
+
+        [Fact]
         public async Task InvitedAccountSetsProfile()
         {
             var (user, client) = _api.AddUser("staff");

@@ -52,21 +52,23 @@ namespace BusinessLayer.Services.AuthServices
             user.TwoFactorEmail, user.TwoFactorPhone, user.PackageId, user.PackageExpiry, user.CreatedAt
         };
 
-        private static bool ValidCode(User user, string otp) => user.Otp != null && user.Otp == otp && user.OtpExpiry?.ToUniversalTime() > DateTime.UtcNow;
+        // The stored code is the purpose it was sent for ("login", "reset", "email", "phone") followed by the 6 digits.
+        private static bool ValidCode(User user, string otp, string purpose) => user.Otp == purpose + otp && user.OtpExpiry?.ToUniversalTime() > DateTime.UtcNow;
 
-        // Stores a new 6-digit code valid for 10 minutes and sends it by mail and/or SMS.
-        private async Task SendCode(User user, bool mail, bool phone)
+        // Stores a new 6-digit code for one purpose, valid for 10 minutes, and sends it by mail and/or SMS.
+        private async Task SendCode(User user, bool mail, bool phone, string purpose)
         {
-            user.Otp = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
+            var code = System.Security.Cryptography.RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
+            user.Otp = purpose + code;
             user.OtpExpiry = DateTime.UtcNow.AddMinutes(10);
             await _context.SaveChangesAsync();
             if (mail)
             {
-                await _emailServices.SendEmailAsync(user.Email, "Your one-time code", UserEmailTemplates.Code(user.Otp));
+                await _emailServices.SendEmailAsync(user.Email, "Your one-time code", UserEmailTemplates.Code(code));
             }
             if (phone)
             {
-                var sent = await _http.PostAsJsonAsync(_configuration["SmsGateway:Url"], new { to = user.Phone, message = $"Your one-time code is {user.Otp}. It expires in 10 minutes." });
+                var sent = await _http.PostAsJsonAsync(_configuration["SmsGateway:Url"], new { to = user.Phone, message = $"Your one-time code is {code}. It expires in 10 minutes." });
                 sent.EnsureSuccessStatusCode();
             }
         }
@@ -92,10 +94,10 @@ namespace BusinessLayer.Services.AuthServices
             {
                 if (string.IsNullOrEmpty(otp))
                 {
-                    await SendCode(user, user.TwoFactorEmail, user.TwoFactorPhone);
+                    await SendCode(user, user.TwoFactorEmail, user.TwoFactorPhone, "login");
                     return _apiResponse.response("Verification code sent", new { user.TwoFactorEmail, user.TwoFactorPhone });
                 }
-                if (!ValidCode(user, otp))
+                if (!ValidCode(user, otp, "login"))
                 {
                     return Result(401, "Invalid or expired code");
                 }
@@ -118,14 +120,14 @@ namespace BusinessLayer.Services.AuthServices
             {
                 return Result(404, "User not found");
             }
-            await SendCode(user, true, false);
+            await SendCode(user, true, false, "reset");
             return _apiResponse.response("Code sent to email");
         }
 
         public async Task<ResponseType> VerifyResetPasswordOtp(ResetPasswordDto resetPasswordDto)
         {
             var user = await FindByEmail(resetPasswordDto.Email);
-            if (user == null || !ValidCode(user, resetPasswordDto.Otp))
+            if (user == null || !ValidCode(user, resetPasswordDto.Otp, "reset"))
             {
                 return _apiResponse.errorResponse("Invalid or expired code");
             }
@@ -189,15 +191,15 @@ namespace BusinessLayer.Services.AuthServices
             {
                 return _apiResponse.errorResponse("No phone number on the profile");
             }
-            await SendCode(user, !phone, phone);
+            await SendCode(user, !phone, phone, phone ? "phone" : "email");
             return _apiResponse.response(phone ? "Code sent by SMS" : "Code sent to email");
         }
 
-        // Applies the change only when the code is right and not expired.
-        protected async Task<ResponseType> ConfirmCode(Guid userId, int otp, Action<User> change, string title)
+        // Applies the change only when the code sent by mail (or by SMS, with phone) is right and not expired.
+        protected async Task<ResponseType> ConfirmCode(Guid userId, int otp, bool phone, Action<User> change, string title)
         {
             var user = await Load(userId);
-            if (!ValidCode(user, otp.ToString()))
+            if (!ValidCode(user, otp.ToString(), phone ? "phone" : "email"))
             {
                 return _apiResponse.errorResponse("Invalid or expired code");
             }

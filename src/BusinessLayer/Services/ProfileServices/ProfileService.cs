@@ -37,10 +37,10 @@ namespace BusinessLayer.Services.ProfileServices
 
         public Task<ResponseType> GenerateTwoFactorPhoneOtp(Guid userId) => SendCode(userId, true);
 
-        public Task<ResponseType> VerifyTwoFactorEmailOtp(Guid userId, int otp) => ConfirmCode(userId, otp, x => x.TwoFactorEmail = true, "Two-factor by email enabled");
+        public Task<ResponseType> VerifyTwoFactorEmailOtp(Guid userId, int otp) => ConfirmCode(userId, otp, false, x => x.TwoFactorEmail = true, "Two-factor by email enabled");
 
-        public Task<ResponseType> ConfirmDisableTwoFactorEmailOtp(Guid userId, int otp) => ConfirmCode(userId, otp, x => x.TwoFactorEmail = false, "Two-factor by email disabled");
+        public Task<ResponseType> ConfirmDisableTwoFactorEmailOtp(Guid userId, int otp) => ConfirmCode(userId, otp, false, x => x.TwoFactorEmail = false, "Two-factor by email disabled");
 
-        public Task<ResponseType> VerifyTwoFactorPhoneOtp(Guid userId, int otp) => ConfirmCode(userId, otp, x => x.TwoFactorPhone = true, "Two-factor by phone enabled");
+        public Task<ResponseType> VerifyTwoFactorPhoneOtp(Guid userId, int otp) => ConfirmCode(userId, otp, true, x => x.TwoFactorPhone = true, "Two-factor by phone enabled");
     }
 }

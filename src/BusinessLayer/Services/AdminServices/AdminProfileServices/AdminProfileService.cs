@@ -37,8 +37,8 @@ namespace BusinessLayer.Services.AdminServices.AdminProfileServices
         {
             return type switch
             {
-                "email" => await ConfirmCode(userId, otpCode, x => x.TwoFactorEmail = true, "Two-factor by email enabled"),
-                "phone" => await ConfirmCode(userId, otpCode, x => x.TwoFactorPhone = true, "Two-factor by phone enabled"),
+                "email" => await ConfirmCode(userId, otpCode, false, x => x.TwoFactorEmail = true, "Two-factor by email enabled"),
+                "phone" => await ConfirmCode(userId, otpCode, true, x => x.TwoFactorPhone = true, "Two-factor by phone enabled"),
                 _ => _apiResponse.errorResponse("Type must be email or phone")
             };
         }
