@@ -25,6 +25,8 @@ namespace EzPrms.Tests
 
         private static async Task<string> MailMatch(string email, string pattern) => Regex.Match((string)(await ApiFixture.Mails(email))[0]["html"], pattern).Groups[1].Value;
 
+        private static Task<string> MailedCode(string email) => MailMatch(email, @"<b>(\d{6})</b>");
+
         private void Change(Guid id, Action<User> change)
         {
             var db = _api.Db();
@@ -68,7 +70,7 @@ namespace EzPrms.Tests
             Change(user.Id, x => x.TwoFactorEmail = true);
             Assert.Null((await Login(user.Email, ApiFixture.Password)).body["data"]["token"]);
             Assert.Equal(401, (await Login(user.Email, ApiFixture.Password, "1")).status);
-            var (status, body) = await Login(user.Email, ApiFixture.Password, await MailMatch(user.Email, @"<b>(\d{6})</b>"));
+            var (status, body) = await Login(user.Email, ApiFixture.Password, await MailedCode(user.Email));
             Assert.Equal(200, status);
             Assert.NotNull((string)body["data"]["token"]);
         }
@@ -88,7 +90,7 @@ namespace EzPrms.Tests
             var (user, client) = _api.AddUser("organization");
             await Call(client, "POST", "/api/auth/send-otp-email", new { user.Email });
             Assert.Equal(400, (await Call(client, "POST", "/api/auth/verify-and-reset-password", new { user.Email, otp = "1", newPassword = "New#1" })).status);
-            var otp = await MailMatch(user.Email, @"<b>(\d{6})</b>");
+            var otp = await MailedCode(user.Email);
             Assert.Equal(200, (await Call(client, "POST", "/api/auth/verify-and-reset-password", new { user.Email, otp, newPassword = "New#1" })).status);
             Assert.Equal(200, (await Login(user.Email, "New#1")).status);
         }
@@ -122,14 +124,14 @@ namespace EzPrms.Tests
         {
             var (user, client) = _api.AddUser("organization");
             await Call(client, "POST", "/api/profile/generate-two-factor-email-otp");
-            Assert.Equal(400, (await Call(client, "POST", "/api/profile/verify-two-factor-phone-otp?otp=" + await MailMatch(user.Email, @"<b>(\d{6})</b>"))).status);
+            Assert.Equal(400, (await Call(client, "POST", "/api/profile/verify-two-factor-phone-otp?otp=" + await MailedCode(user.Email))).status);
             Assert.False((bool)(await Call(client, "GET", "/api/profile")).body["data"]["twoFactorPhone"]);
             Change(user.Id, x => x.TwoFactorPhone = true);
             await Call(client, "POST", "/api/auth/send-otp-email", new { user.Email });
-            Assert.Equal(401, (await Login(user.Email, ApiFixture.Password, await MailMatch(user.Email, @"<b>(\d{6})</b>"))).status);
+            Assert.Equal(401, (await Login(user.Email, ApiFixture.Password, await MailedCode(user.Email))).status);
             var (admin, adminClient) = _api.AddUser("admin");
             await Call(adminClient, "POST", "/api/admin/profile/generate-two-factor-otp?type=email");
-            var otp = await MailMatch(admin.Email, @"<b>(\d{6})</b>");
+            var otp = await MailedCode(admin.Email);
             Assert.Equal(400, (await Call(adminClient, "POST", $"/api/admin/profile/verify-two-factor-otp?otpCode={otp}&type=phone")).status);
             Assert.Equal(200, (await Call(adminClient, "POST", $"/api/admin/profile/verify-two-factor-otp?otpCode={otp}&type=email")).status);
         }
