@@ -43,7 +43,7 @@ namespace EzPrms.Controllers
         }
 
         [HttpDelete("{coverTemplateId}")]
-        public async Task<object> DeleteCoverTemplateById([FromRoute] Guid coverTemplateId, string password)
+        public async Task<object> DeleteCoverTemplateById([FromRoute] Guid coverTemplateId, [FromBody] string password)
         {
             if(coverTemplateId == Guid.Empty){
                 return BadRequest(_apiResponse.errorResponse("Cover Tamplate Id Cannot be null"));

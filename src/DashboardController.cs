@@ -152,13 +152,13 @@ namespace EzPrms.Controllers
 
                 try
                 {
-                    // A failed generation or upload leaves csvLink empty, but the entry below is
-                    // still added and counted, so the response can list a csv entry with an empty
+                    // A failed generation or upload is rethrown, so no entry is listed without its
                     // link.
                     csvLink = await _csvReportGenerator.GenerateAndUploadCsvReport(reports, "", req.reportTypes, baseFileName + ".csv", true);
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 localFirms.Add(new { name = baseFileName, link = csvLink, format = "csv" });
@@ -187,12 +187,12 @@ namespace EzPrms.Controllers
 
                 try
                 {
-                    // Same as the CSV branch: on failure pdfLink stays empty while the entry is
-                    // still reported.
+                    // Same as the CSV branch: a failure is rethrown.
                     pdfLink = await _pdfReportGenerator.GenerateAndUploadPdfReport(reports, "", req.reportTypes, baseFileName + ".pdf", true);
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 localFirms.Add(new { name = baseFileName, link = pdfLink, format = "pdf" });
@@ -243,8 +243,7 @@ namespace EzPrms.Controllers
             catch (Exception)
             {
             }                
-            // counter counts matched formats, not successful uploads, so a matched format returns
-            // 200 even when every upload failed.
+            // counter counts matched formats; a failed upload has already been rethrown above.
             if (counter > 0)
             {
                 return Ok(new

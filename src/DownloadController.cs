@@ -30,20 +30,18 @@ namespace EzPrms.Controllers
         {
             try
             {
-                // Any exception from the service becomes a 500 body carrying only the exception
+                // Any exception from the service becomes a 500 answer carrying only the exception
                 // message.
                 var res = await _downloadService.DownloadPoliceReport(downloadPoliceReportDto);
                 return StatusCode(res.StatusCode, res);
             }
             catch (Exception ex)
             {
-                // This object is returned directly, so the HTTP status stays 200 while the body
-                // says 500.
-                return new ResponseType
+                return StatusCode(500, new ResponseType
                 {
                     StatusCode = 500,
                     Title = ex.Message
-                };
+                });
             }
         }
 
@@ -57,12 +55,11 @@ namespace EzPrms.Controllers
             }
             catch (Exception ex)
             {
-                // As above, the body reports 500 but the response itself is sent with status 200.
-                return new ResponseType
+                return StatusCode(500, new ResponseType
                 {
                     StatusCode = 500,
                     Title = ex.Message
-                };
+                });
             }
         }
     }

@@ -51,7 +51,7 @@ public class MarketingLibraryController : ControllerBase
 
     // api for deleting the marketing library by its "marketingLibraryId"
     [HttpDelete("{marketingLibraryId}")]
-    public async Task<object> DeleteMarketingLibraryById([FromRoute] Guid marketingLibraryId, string password)
+    public async Task<object> DeleteMarketingLibraryById([FromRoute] Guid marketingLibraryId, [FromBody] string password)
     {
         if (marketingLibraryId == Guid.Empty)
         {

@@ -39,7 +39,7 @@ public class PlaceHolderController : ControllerBase
 
     // api for deleting placeholder by its placeholderId
     [HttpDelete("{placeholderId}")]
-    public async Task<object> DeletePlaceHolderById([FromRoute] Guid placeholderId, string password)
+    public async Task<object> DeletePlaceHolderById([FromRoute] Guid placeholderId, [FromBody] string password)
     {
         var identity = HttpContext.User.Identity as ClaimsIdentity;
         Guid userId = GetUserIdFromClaimsIdentity(identity);

@@ -71,7 +71,7 @@ namespace EzPrms.Controllers
         }
 
         [HttpDelete("{templateId}")]
-        public async Task<object> DeleteTemplateById([FromRoute] Guid templateId, string password)
+        public async Task<object> DeleteTemplateById([FromRoute] Guid templateId, [FromBody] string password)
         {
             if (templateId == Guid.Empty)
             {

@@ -112,19 +112,9 @@ public class ReportController : ControllerBase
                 using var httpClient = new HttpClient();
                 var pdfBytes = await httpClient.GetByteArrayAsync(filePath);
                 PdfLoadedDocument loadedDocument = new PdfLoadedDocument(pdfBytes);
-                PdfFont font = new PdfStandardFont(PdfFontFamily.Helvetica, 15);
-                for (int i = 0; i < Math.Min(5, loadedDocument.Pages.Count); i++)
-                {
-                    PdfLoadedPage loadedPage = loadedDocument.Pages[i] as PdfLoadedPage;
-                    loadedPage.Graphics.DrawString(
-                        "Testing string",
-                        font,
-                        PdfBrushes.Black,
-                        new Syncfusion.Drawing.PointF(20, 20)
-                    );
-                }
                 var modifiedPdfStream = new MemoryStream();
                 loadedDocument.Save(modifiedPdfStream);
+                loadedDocument.Close(true);
                 modifiedPdfStream.Position = 0;
                 return File(modifiedPdfStream, "application/pdf", "ModifiedDocument.pdf");
             }
@@ -144,7 +134,8 @@ public class ReportController : ControllerBase
         try
         {
             var target = await _context.Reports.FindAsync(reportId);
-            if (target is not null)
+            // Only a report of the caller's own organization is served.
+            if (target is not null && target.UserId == await _context.GetOrganizationId(GetUserIdFromClaimsIdentity(HttpContext.User.Identity as ClaimsIdentity)))
             {
                 var url = await _objectStorageService.GetObject(target.FilePath, 30);
                 return url;

@@ -44,7 +44,7 @@ namespace EzPrms.Controllers
         }
 
         [HttpDelete("{roleId}")]
-        public async Task<object> DeleteRole([FromRoute] Guid roleId, [Required] string password)
+        public async Task<object> DeleteRole([FromRoute] Guid roleId, [FromBody, Required] string password)
         {
             var claimsIdentity = this.HttpContext.User.Identity as ClaimsIdentity;
             var userId = GetUserIdFromClaimsIdentity(claimsIdentity);

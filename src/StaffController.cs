@@ -48,7 +48,7 @@ namespace EzPrms.Controllers
         }
 
         [HttpDelete("{staffId}")]
-        public async Task<object> DeleteStaff([FromRoute] Guid staffId, string password)
+        public async Task<object> DeleteStaff([FromRoute] Guid staffId, [FromBody] string password)
         {
             var claimsIdentity = this.HttpContext.User.Identity as ClaimsIdentity;
             var userId = GetUserIdFromClaimsIdentity(claimsIdentity);

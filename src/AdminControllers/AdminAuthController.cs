@@ -58,8 +58,11 @@ namespace EzPrms.Controllers.AdminControllers
             Guid userId = GetUserIdFromClaimsIdentity(identity);
             
             var response = await _adminAuthService.Me(userId);
-            // Overwrites any title the service set, even when the status code reports a failure.
-            response.Title = "User details fetched successfully";
+            // Overwrites the service's title only on success, so a failure keeps its own message.
+            if (response.StatusCode == 200)
+            {
+                response.Title = "User details fetched successfully";
+            }
 
             return StatusCode(response.StatusCode, response);
         }

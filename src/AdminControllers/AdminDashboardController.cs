@@ -199,13 +199,13 @@ namespace EzPrms.Controllers.AdminControllers
 
                     try
                     {
-                        // A generator failure is swallowed, which leaves the URL empty. The file
-                        // still counts as generated and is listed with an empty downloadUrl.
+                        // A generator failure is rethrown, so no file is listed without its URL.
                         csvSignedUrl = await _csvReportGenerator.GenerateAndUploadCsvReport(
                             firmReports, "", req.reportTypes, baseFileName + ".csv", false);
                     }
                     catch (Exception ex)
                     {
+                        throw;
                     }
 
                     filesList.Add(new
@@ -245,6 +245,7 @@ namespace EzPrms.Controllers.AdminControllers
                     }
                     catch (Exception ex)
                     {
+                        throw;
                     }
 
                     filesList.Add(new

@@ -61,7 +61,7 @@ namespace EzPrms.Controllers.AdminControllers
 
         }
         [HttpDelete]
-        public async Task<object> DeleteRole([Required] Guid roleId, [Required] string password)
+        public async Task<object> DeleteRole([Required] Guid roleId, [FromBody, Required] string password)
         {
             // Get the userId from the HttpContext
             ClaimsIdentity? identity = HttpContext.User.Identity as ClaimsIdentity;

@@ -38,7 +38,7 @@ namespace EzPrms.Controllers.AdminControllers
         }
 
         [HttpDelete]
-        public async Task<object> DeleteStaff([Required] Guid staffId, [Required] string password)
+        public async Task<object> DeleteStaff([Required] Guid staffId, [FromBody, Required] string password)
         {
             // Get the userId from the HttpContext
             ClaimsIdentity? identity = HttpContext.User.Identity as ClaimsIdentity;

@@ -42,7 +42,7 @@ namespace EzPrms.Controllers.AdminControllers
         }
 
         [HttpDelete]
-        public async Task<object> DeleteSubscriber([Required] Guid subscriberId, [Required] string password)
+        public async Task<object> DeleteSubscriber([Required] Guid subscriberId, [FromBody, Required] string password)
         {
             ClaimsIdentity? identity = HttpContext.User.Identity as ClaimsIdentity;
             Guid userId = GetUserIdFromClaimsIdentity(identity!);

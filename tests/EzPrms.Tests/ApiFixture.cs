@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using DataLayer.Utils.TokenClaims;
 using EzPrms.Configurations;
@@ -69,6 +70,10 @@ namespace EzPrms.Tests
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Use(s => s.GetRequiredService<IJwtToken>().GenerateToken(user)));
             return (user, client);
         }
+
+        // A delete confirmed by the caller's password in the request body.
+        public static Task<HttpResponseMessage> Delete(HttpClient client, string url, string password = Password) =>
+            client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url) { Content = JsonContent.Create(password) });
 
         // The mails maildev received for an address, newest first.
         public static async Task<List<JsonNode>> Mails(string address)

@@ -78,8 +78,8 @@ namespace EzPrms.Tests
             await Data(admin.PutAsync($"/api/admin/subscriber/update-subscriber-package?type=Monthly&days=10&userId={id}", null));
             var item = (await Data(admin.GetAsync($"/api/admin/subscriber?firstName=new&email={email}&status=Inactive")))["items"][0];
             Assert.Equal("Monthly", (string)item["package"]);
-            await Data(admin.DeleteAsync($"/api/admin/subscriber?subscriberId={id}&password=wrong"), 401);
-            await Data(admin.DeleteAsync($"/api/admin/subscriber?subscriberId={id}&password={Uri.EscapeDataString(ApiFixture.Password)}"));
+            await Data(ApiFixture.Delete(admin, $"/api/admin/subscriber?subscriberId={id}", "wrong"), 401);
+            await Data(ApiFixture.Delete(admin, $"/api/admin/subscriber?subscriberId={id}"));
             Assert.False(_api.Db().Users.Any(x => x.Email == email));
         }
     }

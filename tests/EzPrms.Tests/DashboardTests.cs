@@ -86,11 +86,13 @@ namespace EzPrms.Tests
             Assert.DoesNotContain("Avoided", csv);
             Assert.StartsWith("%PDF", await new HttpClient().GetStringAsync((string)body["data"]![1]!["link"]));
             Assert.Contains("PRMS_Report_05-01-2022_05-31-2022.pdf", (string)(await ApiFixture.Mails(org.Email))[0]["html"]);
+            Assert.Equal(500, (int)(await client.PostAsJsonAsync("/api/dashboard/GenerateReport", new { format = "pdf", reportTypes = (object)null })).StatusCode);
             var (_, admin) = _api.AddUser("admin");
             response = await admin.PostAsJsonAsync("/api/admin/dashboard/GenerateReport", new { from = "2022-05-01", to = "2022-05-31", format = "csv", reportTypes = new[] { 0 }, organizations = new[] { org.Id } });
             body = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
             Assert.Contains("\"Test organization\",", await new HttpClient().GetStringAsync((string)body["files"]![0]!["downloadUrl"]));
             Assert.Equal(1, (int)(await Get(admin, "/api/admin/dashboard/GetReports"))["data"]!["totalCount"]);
+            Assert.Equal(500, (int)(await admin.PostAsJsonAsync("/api/admin/dashboard/GenerateReport", new { format = "csv", reportTypes = (object)null, organizations = new[] { org.Id } })).StatusCode);
         }
 
         [Fact]

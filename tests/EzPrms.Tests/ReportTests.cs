@@ -67,7 +67,10 @@ namespace EzPrms.Tests
         public async Task GetPdfAnswersPdfOrNotFound()
         {
             var (client, report, _) = await Case();
-            Assert.Equal("application/pdf", (await client.GetAsync($"/api/report/GetPdf/{report}")).Content.Headers.ContentType.MediaType);
+            var pdf = (await client.GetAsync($"/api/report/GetPdf/{report}")).Content;
+            Assert.Equal("application/pdf", pdf.Headers.ContentType.MediaType);
+            Assert.DoesNotContain("/Font", System.Text.Encoding.Latin1.GetString(await pdf.ReadAsByteArrayAsync()));
+            Assert.Equal(404, (int)(await _api.AddUser("organization").client.GetAsync($"/api/report/GetPdf/{report}")).StatusCode);
             Assert.Equal(404, (int)(await client.GetAsync($"/api/report/GetPdf/{Guid.NewGuid()}")).StatusCode);
         }
 

@@ -52,8 +52,8 @@ namespace EzPrms.Tests
             Assert.Equal(0, (int)(await Json(_api.AddUser("organization").client.GetAsync($"/api/staff?email={email}")))["data"]["totalCount"]);
             await client.PutAsJsonAsync("/api/staff", new { id = staffId, firstName = "Samuel", lastName = "Clerk", phone = "1", roleId, status = 1 });
             Assert.Equal("Samuel", (await _api.Db().Users.SingleAsync(x => x.Id == staffId)).FirstName);
-            Assert.Equal(401, (int)(await client.DeleteAsync($"/api/staff/{staffId}?password=wrong")).StatusCode);
-            Assert.Equal(200, (int)(await client.DeleteAsync($"/api/staff/{staffId}?password={Uri.EscapeDataString(ApiFixture.Password)}")).StatusCode);
+            Assert.Equal(401, (int)(await ApiFixture.Delete(client, $"/api/staff/{staffId}", "wrong")).StatusCode);
+            Assert.Equal(200, (int)(await ApiFixture.Delete(client, $"/api/staff/{staffId}")).StatusCode);
             Assert.False(await _api.Db().Users.AnyAsync(x => x.Id == staffId));
         }
 
@@ -64,12 +64,13 @@ namespace EzPrms.Tests
             var names = (await Json(client.GetAsync("/api/admin/role/get-app-services")))["data"].AsArray().Select(x => (string)x["name"]).ToList();
             Assert.Contains("Subscriber", names);
             Assert.DoesNotContain("Police Templates", names);
-            var (_, staffId, email) = await Invite(client, "admin/", "Staff");
+            var (roleId, staffId, email) = await Invite(client, "admin/", "Staff");
             var staff = await _api.Db().Users.Include(x => x.userRole).SingleAsync(x => x.Id == staffId);
             Assert.True(staff.CreatedBy == admin.Id && staff.userRole.Name == "adminstaff");
             Assert.Single(await ApiFixture.Mails(email));
             Assert.Equal(1, (int)(await Json(client.GetAsync($"/api/admin/staff?name=sam%20clerk&email={email}")))["data"]["totalCount"]);
-            Assert.Equal(200, (int)(await client.DeleteAsync($"/api/admin/staff?staffId={staffId}&password={Uri.EscapeDataString(ApiFixture.Password)}")).StatusCode);
+            Assert.Equal(200, (int)(await ApiFixture.Delete(client, $"/api/admin/staff?staffId={staffId}")).StatusCode);
+            Assert.Equal(200, (int)(await ApiFixture.Delete(client, $"/api/admin/role?roleId={roleId}")).StatusCode);
         }
 
         [Fact]
@@ -83,8 +84,8 @@ namespace EzPrms.Tests
             Assert.Equal("Senior Clerk", (string)(await Json(client.GetAsync("/api/role?roleName=senior")))["data"]["items"][0]["name"]);
             Assert.Single((await Json(client.GetAsync("/api/role/get-roles-for-ddl")))["data"].AsArray());
             Assert.Empty((await Json(other.GetAsync("/api/role/get-roles-for-ddl")))["data"].AsArray());
-            Assert.Equal(401, (int)(await client.DeleteAsync($"/api/role/{roleId}?password=wrong")).StatusCode);
-            Assert.Equal(200, (int)(await client.DeleteAsync($"/api/role/{roleId}?password={Uri.EscapeDataString(ApiFixture.Password)}")).StatusCode);
+            Assert.Equal(401, (int)(await ApiFixture.Delete(client, $"/api/role/{roleId}", "wrong")).StatusCode);
+            Assert.Equal(200, (int)(await ApiFixture.Delete(client, $"/api/role/{roleId}")).StatusCode);
         }
 
         [Fact]
@@ -98,6 +99,7 @@ namespace EzPrms.Tests
             var refused = await staff.GetAsync("/api/staff");
             Assert.Equal(403, (int)refused.StatusCode);
             Assert.Equal("Access to this path is restricted.", await refused.Content.ReadAsStringAsync());
+            Assert.Equal(403, (int)(await staff.GetAsync("/api/placeholders/role")).StatusCode);
             var ids = (await Json(client.GetAsync("/api/role/get-app-services")))["data"].AsArray().Where(x => (string)x["name"] is "Role" or "Staff").Select(x => (string)x["id"]);
             Assert.Equal(200, (int)(await staff.PutAsJsonAsync("/api/role/update-permissions", new[] { new { roleId, appServiceIds = ids } })).StatusCode);
             Assert.Equal(200, (int)(await staff.GetAsync("/api/staff")).StatusCode);

@@ -7,7 +7,6 @@ namespace EzPrms.Tests
     [Collection("api")]
     public class TemplateTests
     {
-        private static readonly string Password = "?password=" + Uri.EscapeDataString(ApiFixture.Password);
         private readonly ApiFixture _api;
 
         public TemplateTests(ApiFixture api)
@@ -42,8 +41,8 @@ namespace EzPrms.Tests
             Assert.Equal(404, await Status(other, HttpMethod.Get, $"/api/placeholders/{id}"));
             await Send(client, HttpMethod.Put, $"/api/placeholders/{id}", new { id, name = "Client" });
             Assert.Equal("Client", (string)(await Get(client, $"/api/placeholders/{id}"))["name"]);
-            Assert.Equal(401, await Status(client, HttpMethod.Delete, $"/api/placeholders/{id}?password=x"));
-            Assert.Equal(200, await Status(client, HttpMethod.Delete, $"/api/placeholders/{id}" + Password));
+            Assert.Equal(401, await Status(client, HttpMethod.Delete, $"/api/placeholders/{id}", "x"));
+            Assert.Equal(200, await Status(client, HttpMethod.Delete, $"/api/placeholders/{id}", ApiFixture.Password));
         }
 
         [Theory]
@@ -67,8 +66,8 @@ namespace EzPrms.Tests
             Assert.Equal(404, await Status(other, HttpMethod.Get, $"{route}/{id}"));
             await Send(client, HttpMethod.Delete, $"{route}/remove-coordinates/{template["coordinates"][0]["id"]}");
             Assert.Empty((await Get(client, $"{route}/{id}"))["coordinates"].AsArray());
-            Assert.Equal(401, await Status(client, HttpMethod.Delete, $"{route}/{id}?password=x"));
-            Assert.Equal(200, await Status(client, HttpMethod.Delete, $"{route}/{id}" + Password));
+            Assert.Equal(401, await Status(client, HttpMethod.Delete, $"{route}/{id}", "x"));
+            Assert.Equal(200, await Status(client, HttpMethod.Delete, $"{route}/{id}", ApiFixture.Password));
         }
 
         [Fact]
@@ -102,8 +101,8 @@ namespace EzPrms.Tests
             Assert.Equal("Flyer", (string)(await Get(client, $"{route}?query=fly&filterBy=1&fromCreate={DateTime.UtcNow:yyyy-MM-dd}"))["items"][0]["name"]);
             Assert.Equal(2, (await Get(staff, $"{route}/marketing-libraries-list")).AsArray().Count);
             Assert.Contains("/marketing-templates/", (string)(await Get(client, $"{route}/get-marketing-library-by-id/{id}"))["url"]);
-            Assert.Equal(401, await Status(client, HttpMethod.Delete, $"{route}/{id}?password=x"));
-            await Send(client, HttpMethod.Delete, $"{route}/{id}" + Password);
+            Assert.Equal(401, await Status(client, HttpMethod.Delete, $"{route}/{id}", "x"));
+            await Send(client, HttpMethod.Delete, $"{route}/{id}", ApiFixture.Password);
             Assert.Single((await Get(client, $"{route}/marketing-libraries-list")).AsArray());
         }
     }

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using System.Text.RegularExpressions;
 
 namespace EzPrms.MiddleWares
 {
@@ -51,7 +52,7 @@ namespace EzPrms.MiddleWares
                                 foreach (var path in allowPaths)
                                 {
                                     var toCheck = "/" + path.Replace(" ", "-").ToLower();
-                                    if (requestedPath.ToLower().Contains(toCheck))
+                                    if (Regex.IsMatch(requestedPath, "^/api(/admin)?" + Regex.Escape(toCheck) + "(/|$)", RegexOptions.IgnoreCase))
                                     {
                                         await _next(context);
                                         return;
