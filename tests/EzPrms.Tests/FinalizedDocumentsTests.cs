@@ -91,8 +91,10 @@ namespace EzPrms.Tests
             var body = await (await client.PostAsJsonAsync("/api/downloads/police-reports", new { policeTemplateId = template.Id, caseId = caseItem.Id, passengerId = caseItem.Passengers[0].Id })).Content.ReadFromJsonAsync<JsonNode>();
             Assert.StartsWith("%PDF", await new HttpClient().GetStringAsync((string)body["data"]["url"]));
             template.FilePath = "gone.pdf";
+            var cover = db.CoverTemplates.Add(new CoverTemplate { UserId = organization.Id, FilePath = "gone.pdf" }).Entity;
             db.SaveChanges();
             Assert.Equal(500, (int)(await client.PostAsJsonAsync("/api/downloads/police-reports", new { policeTemplateId = template.Id, caseId = caseItem.Id })).StatusCode);
+            Assert.Equal(500, (int)(await client.PostAsJsonAsync("/api/downloads/cover-letters", new { coverTemplateId = cover.Id, caseId = caseItem.Id })).StatusCode);
             var missing = await client.PostAsJsonAsync("/api/downloads/cover-letters", new { coverTemplateId = Guid.NewGuid(), caseId = caseItem.Id });
             Assert.Equal(404, (int)(await missing.Content.ReadFromJsonAsync<JsonNode>())["statusCode"]);
         }
