@@ -7,7 +7,6 @@ using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
-using Syncfusion.Pdf.Graphics;
 using Syncfusion.Pdf.Parsing;
 
 [Authorize(Roles = "organization,staff")]
