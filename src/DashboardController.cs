@@ -351,8 +351,7 @@ namespace EzPrms.Controllers
         }
         private Guid GetUserIdFromClaimsIdentity(ClaimsIdentity identity)
         {
-            // This is the full URI of the standard name-identifier claim type.
-            var userIdClaim = identity.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
+            var userIdClaim = identity.FindFirst(ClaimTypes.NameIdentifier);
             if (userIdClaim != null && Guid.TryParse(userIdClaim.Value, out Guid userId))
             {
                 return userId;

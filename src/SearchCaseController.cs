@@ -28,7 +28,7 @@ public class SearchCaseController : ControllerBase
 
     private Guid GetUserIdFromClaimsIdentity(ClaimsIdentity? identity)
     {
-        var claim = identity?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
+        var claim = identity?.FindFirst(ClaimTypes.NameIdentifier);
         if (claim != null && Guid.TryParse(claim.Value, out Guid userId))
         {
             return userId;
