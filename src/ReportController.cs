@@ -42,8 +42,8 @@ public class ReportController : ControllerBase
     public async Task<object> UploadReport([FromForm] UploadReportDto uploadReportDto)
     {
         var path = _configuration["FilePaths:PoliceReports"];
-        var authHeader = HttpContext.User.Identity as ClaimsIdentity;
-        var userId = GetUserIdFromClaimsIdentity(authHeader);
+        var identity = HttpContext.User.Identity as ClaimsIdentity;
+        var userId = GetUserIdFromClaimsIdentity(identity);
 
         //  Check if file is pdf or not
         if (_reporService.IsPdfFile(uploadReportDto.Report) == false)
@@ -66,9 +66,9 @@ public class ReportController : ControllerBase
     [HttpPut("avoid")]
     public async Task<object> Avoid(AvoidReportDto dto)
     {
-        var authHeader = HttpContext.User.Identity as ClaimsIdentity;
+        var identity = HttpContext.User.Identity as ClaimsIdentity;
 
-        var userId = GetUserIdFromClaimsIdentity(authHeader);
+        var userId = GetUserIdFromClaimsIdentity(identity);
         var result = await _reporService.Avoid(dto, userId);
         return StatusCode(result.StatusCode, result);
     }

@@ -186,9 +186,9 @@ namespace EzPrms.Controllers.AdminControllers
                             // The Windows and IANA ids name the same US Eastern zone, so either
                             // platform resolves it. When the zone is missing, the time falls back
                             // to UTC without conversion.
-                            var indiaTime = TimeZoneInfo.FindSystemTimeZoneById(
+                            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(
                                 RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Eastern Standard Time" : "America/New_York");
-                            r.GeneratedAt = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, indiaTime);
+                            r.GeneratedAt = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, timeZone);
                         }
                         catch (TimeZoneNotFoundException)
                         {
@@ -227,9 +227,9 @@ namespace EzPrms.Controllers.AdminControllers
 
                         try
                         {
-                            var indiaTime = TimeZoneInfo.FindSystemTimeZoneById(
+                            var timeZone = TimeZoneInfo.FindSystemTimeZoneById(
                                 RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "Eastern Standard Time" : "America/New_York");
-                            r.GeneratedAt = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, indiaTime);
+                            r.GeneratedAt = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, timeZone);
                         }
                         catch (TimeZoneNotFoundException)
                         {
