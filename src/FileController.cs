@@ -160,8 +160,7 @@ public class FileController : ControllerBase
 
     private async Task<ResponseType> FinalizeBulkCasesInBackground(List<FinalizeBulkDto2> finalizeBulkDto)
     {
-        var result = await _fileService.FinalizeBulkCases(finalizeBulkDto);
-        return result;
+        return await _fileService.FinalizeBulkCases(finalizeBulkDto);
     }
 
     [HttpPut("update-case-details/{caseId}")]
