@@ -150,16 +150,8 @@ namespace EzPrms.Controllers
                     }
                 });
 
-                try
-                {
-                    // A failed generation or upload is rethrown, so no entry is listed without its
-                    // link.
-                    csvLink = await _csvReportGenerator.GenerateAndUploadCsvReport(reports, "", req.reportTypes, baseFileName + ".csv", true);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                // A failed generation or upload throws, so no entry is listed without its link.
+                csvLink = await _csvReportGenerator.GenerateAndUploadCsvReport(reports, "", req.reportTypes, baseFileName + ".csv", true);
 
                 localFirms.Add(new { name = baseFileName, link = csvLink, format = "csv" });
 
@@ -185,15 +177,7 @@ namespace EzPrms.Controllers
                     }
                 });
 
-                try
-                {
-                    // Same as the CSV branch: a failure is rethrown.
-                    pdfLink = await _pdfReportGenerator.GenerateAndUploadPdfReport(reports, "", req.reportTypes, baseFileName + ".pdf", true);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                pdfLink = await _pdfReportGenerator.GenerateAndUploadPdfReport(reports, "", req.reportTypes, baseFileName + ".pdf", true);
 
                 localFirms.Add(new { name = baseFileName, link = pdfLink, format = "pdf" });
 
@@ -243,7 +227,7 @@ namespace EzPrms.Controllers
             catch (Exception)
             {
             }                
-            // counter counts matched formats; a failed upload has already been rethrown above.
+            // counter counts matched formats; a failed upload has already thrown above.
             if (counter > 0)
             {
                 return Ok(new

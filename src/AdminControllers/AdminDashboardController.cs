@@ -197,16 +197,9 @@ namespace EzPrms.Controllers.AdminControllers
                     });
 
 
-                    try
-                    {
-                        // A generator failure is rethrown, so no file is listed without its URL.
-                        csvSignedUrl = await _csvReportGenerator.GenerateAndUploadCsvReport(
-                            firmReports, "", req.reportTypes, baseFileName + ".csv", false);
-                    }
-                    catch (Exception ex)
-                    {
-                        throw;
-                    }
+                    // A generator failure throws, so no file is listed without its URL.
+                    csvSignedUrl = await _csvReportGenerator.GenerateAndUploadCsvReport(
+                        firmReports, "", req.reportTypes, baseFileName + ".csv", false);
 
                     filesList.Add(new
                     {
@@ -238,15 +231,8 @@ namespace EzPrms.Controllers.AdminControllers
                     });
 
 
-                    try
-                    {
-                        pdfSignedUrl = await _pdfReportGenerator.GenerateAndUploadPdfReport(
-                            firmReports, "", req.reportTypes, baseFileName + ".pdf", false);
-                    }
-                    catch (Exception ex)
-                    {
-                        throw;
-                    }
+                    pdfSignedUrl = await _pdfReportGenerator.GenerateAndUploadPdfReport(
+                        firmReports, "", req.reportTypes, baseFileName + ".pdf", false);
 
                     filesList.Add(new
                     {
